@@ -160,9 +160,9 @@ internal static class Program
 
             // Idle until the page closes itself, with a safety cap.
             DateTime deadline = DateTime.UtcNow;
-            // The deadline holds the start time, so the loop waits at most 30 seconds from start,
+            // The deadline holds the start time, so the loop waits at most 30 minutes from start,
             // checking every 100 ms whether the page asked to close.
-            while (!closeRequested && (DateTime.UtcNow - deadline).TotalSeconds < 30.0)
+            while (!closeRequested && (DateTime.UtcNow - deadline).TotalMinutes < 30.0)
             {
                 Thread.Sleep(100);
             }
