@@ -53,7 +53,7 @@ public class RemoteTests
     }
 
     [Fact]
-    public void WithoutPackagesJsonTheRootPageZipLinksAreScraped()
+    public void WithoutPackagesJsonTheRootPageIsReadOrItsZipLinksScraped()
     {
         string index = "<a href=\"a.zip\">A</a> <a href='a.zip'>again</a> <a href=\"install-roku-tool.zip\">tool</a>" +
             "<a href=\"/dl/b.zip\">b</a> <a href=\"c.zip?v=2\">c</a> <a href=\"sub/d.zip\">d</a>";
@@ -62,6 +62,14 @@ public class RemoteTests
         {
             JsonElement[] packages = Packages(app.Get("/api/remote-packages?baseUrl=" + site.Url));
             Assert.Equal(new[] { site.Url + "/a.zip", site.Url + "/sub/d.zip" }, packages.Select(p => p.GetProperty("url").GetString()).ToArray());
+        }
+        // A root that answers JSON is read as a manifest.
+        using (Site site = new Site(Folder("index.html", "{\"files\": [\"r.zip\"]}")))
+        using (Installer app = Installer.Headless())
+        {
+            Reply root = app.Get("/api/remote-packages?baseUrl=" + site.Url);
+            Assert.Equal(site.Url + "/", root.Str("source"));
+            Assert.Equal(site.Url + "/r.zip", Packages(root).Single().GetProperty("url").GetString());
         }
     }
 
