@@ -98,7 +98,7 @@ public class PlayerTests
 
             Reply identical = app.Post("/api/install", Install("127.0.0.5", HelloZip, "dev-pw"));
             Assert.Equal("identical", identical.Str("status"));
-            Assert.True(player.Saw("launch dev"));
+            Paths.WaitUntil(() => player.Saw("launch dev"), 5000, "the player to launch the dev channel");
 
             Reply wrong = app.Post("/api/install", Install("127.0.0.5", HelloZip, "nope"));
             Assert.False(wrong.Json.GetProperty("ok").GetBoolean());

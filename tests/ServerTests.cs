@@ -85,8 +85,9 @@ public class ServerTests
         {
             string window = null;
             Paths.WaitUntil(() => (window = Xdotool("search --name \"Roku App Installer\"")) != "", 30000, "the launcher window");
-            Xdotool("mousemove --window " + window.Split('\n')[0] + " 350 133 click 1");
-            Assert.Equal(0, app.WaitForExit(15000));
+            // The window is found once it is mapped; click again until Exit is ready and the program ends.
+            for (int i = 0; i < 15 && !app.Process.WaitForExit(1000); i++) Xdotool("mousemove --window " + window.Split('\n')[0] + " 350 133 click 1");
+            Assert.Equal(0, app.WaitForExit(1000));
         }
     }
 
