@@ -607,7 +607,7 @@ internal static class Program
     /// <summary>
     /// Builds a device record from device-info XML, or returns null when the XML does not parse or
     /// has no device-info root. The display name uses the first non-empty of the user, friendly and
-    /// default name elements.
+    /// default name elements, or the address when all three are empty.
     /// </summary>
     private static RokuDevice ConvertToRoku(string address, string xml)
     {
@@ -628,7 +628,7 @@ internal static class Program
             return new RokuDevice
             {
                 Ip = address,
-                Name = name ?? address,
+                Name = string.IsNullOrEmpty(name) ? address : name,
                 Model = string.Format("{0} ({1})", GetNodeText(root, "model-name"), GetNodeText(root, "model-number")),
                 Software = GetNodeText(root, "software-version"),
                 Developer = string.Equals(GetNodeText(root, "developer-enabled"), "true", StringComparison.OrdinalIgnoreCase)
