@@ -159,10 +159,10 @@ internal static class Program
             File.WriteAllText(headlessUrlFile, server.Url, Encoding.ASCII);
 
             // Idle until the page closes itself, with a safety cap.
-            DateTime deadline = DateTime.UtcNow;
-            // The deadline holds the start time, so the loop waits at most 30 minutes from start,
-            // checking every 100 ms whether the page asked to close.
-            while (!closeRequested && (DateTime.UtcNow - deadline).TotalMinutes < 30.0)
+            DateTime started = DateTime.UtcNow;
+            // The loop waits at most 30 minutes from start, checking every 100 ms whether the page
+            // asked to close.
+            while (!closeRequested && (DateTime.UtcNow - started).TotalMinutes < 30.0)
             {
                 Thread.Sleep(100);
             }
