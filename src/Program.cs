@@ -1552,10 +1552,7 @@ internal static class Program
                     try
                     {
                         client = _listener.AcceptTcpClient();
-                        TcpClient accepted = client;
-                        // The client is copied into a local first so each queued callback captures
-                        // its own connection and not the shared loop variable.
-                        ThreadPool.QueueUserWorkItem(delegate(object _) { HandleClient(accepted); });
+                        ThreadPool.QueueUserWorkItem(delegate(object _) { HandleClient(client); });
                     }
                     catch
                     {
@@ -2192,7 +2189,7 @@ internal static class Program
                 // read below.
                 body = new byte[contentLength];
                 int bodyStart = headerEnd + 4;
-                int alreadyRead = (int)Math.Min(contentLength, headerData.Length - bodyStart);
+                int alreadyRead = Math.Min(contentLength, headerData.Length - bodyStart);
                 if (alreadyRead > 0)
                 {
                     Buffer.BlockCopy(headerData, bodyStart, body, 0, alreadyRead);
