@@ -905,9 +905,9 @@ internal static class Program
         handler.AllowAutoRedirect = false;
         if (authHeaderValue == null)
         {
-            CredentialCache wantedCredentials = new CredentialCache();
-            wantedCredentials.Add(target, "Digest", new NetworkCredential("rokudev", password));
-            handler.Credentials = wantedCredentials;
+            CredentialCache credentials = new CredentialCache();
+            credentials.Add(target, "Digest", new NetworkCredential("rokudev", password));
+            handler.Credentials = credentials;
         }
 
         using (HttpClient uploadClient = new HttpClient(handler))
