@@ -3,10 +3,6 @@
  * its player list, and one install result.
  */
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 internal sealed class RokuDevice
 {
