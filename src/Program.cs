@@ -1775,7 +1775,6 @@ internal static class Program
                     // saved and selected as a developer-enabled target.
                     if (dev == null)
                     {
-                        // Manual entry fallback: treat the typed address as a developer-enabled Roku target.
                         dev = new RokuDevice { Ip = ip, Name = ip, Model = "Manual Roku IP", Software = "", Developer = true };
                     }
 
